@@ -1,0 +1,9 @@
+using Xamarin.Forms;
+
+namespace Dorridex.Views
+{
+	/// <summary>
+	/// Binds the login view to its view model type.
+	/// </summary>
+	public abstract class LoginViewBase : ViewBase<ViewModels.LoginViewModel> { }
+}
