@@ -6,6 +6,8 @@ using Dorridex.Views;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
+[assembly: XamlCompilation(XamlCompilationOptions.Compile)]
+
 namespace Dorridex
 {
     public partial class App : Application

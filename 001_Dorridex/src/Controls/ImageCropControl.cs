@@ -14,7 +14,7 @@ namespace Dorridex.Controls
         }
 
         public static readonly BindableProperty CroppingBoxProperty = BindableProperty.Create<ImageCropControl, Rectangle>(
-            c => c.CroppingBox, mode: BindingMode.OneWay);
+            c => c.CroppingBox, default(Rectangle), BindingMode.OneWay);
 
         protected override void OnSizeAllocated(double width, double height)
         {

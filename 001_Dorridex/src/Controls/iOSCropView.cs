@@ -8,7 +8,7 @@ namespace Dorridex.Controls
     public class iOSCropView : View
     {
         public static readonly BindableProperty CroppingBoxProperty = BindableProperty.Create<iOSCropView, Rectangle>(
-            c => c.CroppingBox, mode: BindingMode.OneWay);
+            c => c.CroppingBox, default(Rectangle), BindingMode.OneWay);
 
         public Rectangle CroppingBox { get; set; }
     }

@@ -8,7 +8,6 @@ using Dorridex.Models;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Dorridex.Common.DataHelpers;
 
 namespace Dorridex.ViewModels
 {

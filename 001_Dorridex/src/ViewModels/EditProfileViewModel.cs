@@ -96,7 +96,7 @@ namespace Dorridex.ViewModels
           {
             // Name needs to be non-empty here, but NameBackgroundColor rejects whitespace too, so
             // a name of only spaces counts as filled while its field stays unhighlighted.
-            return !String.IsNullOrEmpty(_user.FirstName) && _user.Age > 0 && _user.Gender != GenderType.UnKnown;
+            return !String.IsNullOrEmpty(_user.FirstName) && _user.Age > 0 && _user.Gender != GenderType.Undefined;
           }
         }
         public Color ManButtonColor

@@ -83,7 +83,7 @@ namespace Dorridex.ViewModels
                         { "device", Device.OS.ToString()}
                     });
                 }
-            }, "Loading", isConnectionRequired: false);
+            }, "Loading");
             // The loading indicator is dismissed before any popup or navigation so it never covers
             // them.
             HudService.DismissLoading();
@@ -129,7 +129,7 @@ namespace Dorridex.ViewModels
                                     { "device", Device.OS.ToString()}
                                 });
                 }
-            }, "Loading", isConnectionRequired: false);
+            }, "Loading");
             HudService.DismissLoading();
             if (result.IsSuccess)
             {

@@ -1,11 +1,4 @@
-using PicturePuzzle.CommandHandling;
-using Dorridex.Constants;
-using Dorridex.DependencyServices;
-using Dorridex.Events;
-using Dorridex.Models.Result;
-using Dorridex.Utitlies;
 using Xamarin.Forms;
-using Xamarin.Insights;
 using Dorridex.Resources;
 
 namespace Dorridex.ViewModels

@@ -353,7 +353,7 @@ namespace Dorridex.ViewModels
                 var response = await ParseService.GetLocalProfilesAsync(AppProperties.UserLastKnownLocation);
                 DataCacheService.Default.AddToCache("LocalUsers", response.Result);
 
-            }, displayAsBusy: true);
+            }, forceHud: true);
 
             // Runs even when the operation failed, which then shows whatever was cached before.
             RefreshData();
@@ -367,7 +367,7 @@ namespace Dorridex.ViewModels
                 var response = await ParseService.GetWorldProfilesAsync(AppProperties.UserLastKnownLocation);
                 DataCacheService.Default.AddToCache("WorldUsers", response.Result);
 
-            }, displayAsBusy: true);
+            }, forceHud: true);
 
             // Runs even when the operation failed, which then shows whatever was cached before.
             RefreshData();

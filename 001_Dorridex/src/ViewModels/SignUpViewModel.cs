@@ -80,7 +80,7 @@ namespace Dorridex.ViewModels
                                 await ParseService.UpdateInstallationAsync();
                             }
                         }
-                    }, "Loading", shouldStackCalls: false);
+                    }, "Loading");
 
                 HudService.DismissLoading();
 

@@ -15,6 +15,9 @@ namespace Dorridex.Views
 		{
 			InitializeComponent();
 
+			AnswerImage.SwipeLeftAction = () => ViewModel.NextAnswerCommand.Execute(null);
+			AnswerImage.SwipeRightAction = () => ViewModel.PreviousAnswerCommand.Execute(null);
+
 			// The sent challenges go to the view model after the XAML has loaded.
 			ViewModel.Initialize(challengesSent);
 		}

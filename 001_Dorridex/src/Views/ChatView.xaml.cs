@@ -4,6 +4,8 @@ using Xamarin.Forms;
 
 namespace Dorridex.Views
 {
+	public abstract class ChatViewBase : ViewBase<ViewModels.ChatViewModel> {}
+
 	public partial class ChatView : ChatViewBase
 	{
 		private readonly IAppStatus appStatus = DependencyService.Get<IAppStatus>();

@@ -6,4 +6,12 @@ namespace Dorridex.Views
 	/// Binds the login view to its view model type.
 	/// </summary>
 	public abstract class LoginViewBase : ViewBase<ViewModels.LoginViewModel> { }
+
+	public partial class LoginView : LoginViewBase
+	{
+		public LoginView()
+		{
+			InitializeComponent();
+		}
+	}
 }

@@ -1,0 +1,10 @@
+namespace Dorridex.Views
+{
+	public partial class ProfileView : ProfileViewBase
+	{
+		public ProfileView()
+		{
+			InitializeComponent();
+		}
+	}
+}

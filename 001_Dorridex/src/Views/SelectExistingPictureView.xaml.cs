@@ -1,0 +1,10 @@
+namespace Dorridex.Views
+{
+	public partial class SelectExistingPictureView : SelectExistingPictureViewBase
+	{
+		public SelectExistingPictureView()
+		{
+			InitializeComponent();
+		}
+	}
+}
