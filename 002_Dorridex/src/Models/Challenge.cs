@@ -69,15 +69,15 @@ namespace Dorridex.Models
 			get {
 				if (IsAlreadyAsked) {
 					if (!IsSelected) {
-						return ChallengeStateToUserType.Asked_can_select;
+						return ChallengeStateToUserType.UnselectedAsked;
 					} else {
-						return ChallengeStateToUserType.Asked_selected;
+						return ChallengeStateToUserType.SelectedAsked;
 					}
 				} else {
 					if (!IsSelected) {
-						return ChallengeStateToUserType.NotAsked_can_select;
+						return ChallengeStateToUserType.Unselected;
 					} else {
-						return ChallengeStateToUserType.NotAsked_selected;
+						return ChallengeStateToUserType.Selected;
 					}
 				}
 			}

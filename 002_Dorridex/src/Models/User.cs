@@ -1,6 +1,8 @@
 using System;
 using Parse;
 
+[assembly: Xamarin.Forms.Dependency(typeof(Dorridex.Models.User))]
+
 namespace Dorridex.Models
 {
 	/// <summary>

@@ -10,6 +10,8 @@ using System.Net.Http;
 using Xamarin;
 using System.Collections;
 
+[assembly: Dependency(typeof(Dorridex.Services.ParseService))]
+
 
 namespace Dorridex.Services
 {
@@ -165,7 +167,7 @@ namespace Dorridex.Services
         #region Auth
         public IUser CurrentUser
         {
-            get { return ParseUser.CurrentUser; }
+            get { return ParseUser.CurrentUser as User; }
         }
 
         public bool IsLogged
@@ -188,17 +190,17 @@ namespace Dorridex.Services
                 // Flags are set again after login so the first getters fetch data for this user.
                 ForceRefreshList();
                 NotifyUserLoggedIn();
-                return new ServiceResult<IUser>(user, RequestStatus.Ok, string.Empty);
+                return new ServiceResult<IUser>(user as User, RequestStatus.Success, string.Empty);
             }
             catch (ParseException ex)
             {
                 switch (ex.Code)
                 {
                     case ParseException.ErrorCode.ConnectionFailed:
-                        return new ServiceResult<IUser>(null, RequestStatus.Error, Resources.Strings.UserAlreadyExists);
+                        return new ServiceResult<IUser>(null, RequestStatus.Fail, Resources.Strings.UserAlreadyExists);
                     case ParseException.ErrorCode.ObjectNotFound:
                     case ParseException.ErrorCode.EmailNotFound:
-                        return new ServiceResult<IUser>(null, RequestStatus.Error, "Invalid email or password.");
+                        return new ServiceResult<IUser>(null, RequestStatus.Fail, "Invalid email or password.");
                     default:
                         throw;
                 }
@@ -276,7 +278,7 @@ namespace Dorridex.Services
             catch (Exception ex)
             {
                 Insights.Report(ex);
-                return Task.FromResult(new ServiceResult(RequestStatus.Error, "Error logging out."));
+                return Task.FromResult(new ServiceResult(RequestStatus.Fail, "Error logging out."));
             }
             finally
             {
@@ -929,12 +931,7 @@ namespace Dorridex.Services
                 return ServiceResult<IChatMessage>.CreateFail("User is not logged");
             }
 
-            var newmessage = new ChatMessage()
-            {
-                From = CurrentUser,
-                To = touser,
-                Message = text
-            };
+            var newmessage = new ChatMessage(CurrentUser, touser, text);
 
             await newmessage.SaveAsync();
             return ServiceResult<IChatMessage>.CreateSuccess(newmessage);
@@ -1076,7 +1073,7 @@ namespace Dorridex.Services
                     var notificationtype = (NotificationType)Enum.ToObject(typeof(NotificationType), Convert.ToInt32(notificationtypevalue.ToString()));
                     string senderId = null;
 
-                    if (notificationtype == NotificationType.Message && e.Payload.ContainsKey("from"))
+                    if (notificationtype == NotificationType.NewMessage && e.Payload.ContainsKey("from"))
                     {
                         senderId = Convert.ToString(e.Payload["from"]);
                     }
@@ -1085,16 +1082,16 @@ namespace Dorridex.Services
                     // next getter call.
                     switch (notificationtype)
                     {
-                        case NotificationType.ChallengeReceived:
+                        case NotificationType.NewChallenge:
                             _isChallengeListReceiveNeedsRefresh = true;
                             break;
-                        case NotificationType.ChallengeAnswered:
+                        case NotificationType.NewAnswer:
                             _isAnswerListReceiveNeedsRefresh = true;
                             break;
-                        case NotificationType.ChatEnabled:
+                        case NotificationType.NewChatUser:
                             _isChatUserEnabledListNeedsRefresh = true;
                             break;
-                        case NotificationType.Message:
+                        case NotificationType.NewMessage:
                             //let the app do the work, so we don't constantly retrieve all the messages
                             break;
                     }

@@ -1,4 +1,3 @@
-using Android.Support.V4.App;
 using System;
 using System.Globalization;
 using System.Linq;
@@ -10,18 +9,15 @@ using Xamarin.Geolocation;
 using Xamarin.Media;
 using Android.Content;
 
-using File = Java.IO.File;
-using Environment = Android.OS.Environment;
 using Android.Graphics;
-using Uri = Android.Net.Uri;
-using Android.Content.Res;
 using Dorridex.Models;
 using Newtonsoft.Json.Linq;
 using Dorridex.Droid;
 using Newtonsoft.Json;
 using Android.Media;
 using System.Net.Http;
-using Android.Provider;
+
+[assembly: Dependency(typeof(Dorridex.Services.PlatformServices))]
 
 namespace Dorridex.Services
 {	
@@ -80,12 +76,12 @@ namespace Dorridex.Services
 			try
 			{
 				var location = await _locator.GetPositionAsync(1000);
-				return new ServiceResult<GeoPoint>(new GeoPoint { Longitude = location.Longitude, Latitude = location.Latitude }, RequestStatus.SUCCESS, string.Empty);
+				return new ServiceResult<GeoPoint>(new GeoPoint { Longitude = location.Longitude, Latitude = location.Latitude }, RequestStatus.Success, string.Empty);
 			}
 			catch (Exception ex) {
 				System.Console.WriteLine(ex);
 				Insights.Report(ex, Insights.Severity.Warning);
-				return new ServiceResult<GeoPoint>(null, RequestStatus.FAIL, Dorridex.Resources.Strings.LocalizationError);
+				return new ServiceResult<GeoPoint>(null, RequestStatus.Fail, Dorridex.Resources.Strings.LocalizationError);
 			}
 		}
 
@@ -102,7 +98,9 @@ namespace Dorridex.Services
 				// than "48,85,2,35" under a French locale.
 				string latlng = string.Format(CultureInfo.InvariantCulture, "{0},{1}", location.Latitude, location.Longitude);
 				var httpClient = new HttpClient();
-				var httpResponse = await httpClient.GetAsync("https://maps.googleapis.com/maps/api/geocode/json?latlng=" + latlng + "&key=YOUR_GOOGLE_MAPS_API_KEY");
+				// The setting DORRIDEX_GEOCODER_URL points the lookup at another geocoder.
+				var geocoderUrl = System.Environment.GetEnvironmentVariable("DORRIDEX_GEOCODER_URL") ?? "https://maps.googleapis.com/maps/api/geocode/json";
+				var httpResponse = await httpClient.GetAsync(geocoderUrl + "?latlng=" + latlng + "&key=YOUR_GOOGLE_MAPS_API_KEY");
 				httpResponse.EnsureSuccessStatusCode();
 				var messageContent = await httpResponse.Content.ReadAsStringAsync();
 

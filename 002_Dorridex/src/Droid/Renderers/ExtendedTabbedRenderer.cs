@@ -8,7 +8,10 @@ using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 
 using Android.App;
+using Activity = Android.App.Activity;
 using System.Threading.Tasks;
+
+[assembly: ExportRenderer(typeof(TabbedPage), typeof(ExtendedTabbedRenderer))]
 
 namespace Dorridex.Droid.Renderers
 {

@@ -6,6 +6,8 @@ using Android.Views;
 using Android.Graphics;
 using System;
 
+[assembly: ExportRenderer(typeof(ImageCropControl), typeof(Dorridex.Droid.Renderers.ImageCropControlRenderer))]
+
 namespace Dorridex.Droid.Renderers
 {
     /// <summary>

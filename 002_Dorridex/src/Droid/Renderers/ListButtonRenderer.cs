@@ -3,6 +3,8 @@ using Xamarin.Forms;
 using Dorridex.Controls;
 using Dorridex.Droid.Renderers;
 
+[assembly: ExportRenderer(typeof(ListButton), typeof(ListButtonRenderer))]
+
 namespace Dorridex.Droid.Renderers
 {
     /// <summary>

@@ -4,6 +4,8 @@ using Dorridex.Droid.Renderers;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: ExportRenderer(typeof(SwipeImage), typeof(SwipeImageRenderer))]
+
 namespace Dorridex.Droid.Renderers
 {
     public class SwipeImageRenderer : ImageRenderer
