@@ -1,0 +1,9 @@
+#!/usr/bin/env bash
+# Builds everything and runs the tests: installs what they need, starts the backend, runs them.
+set -euo pipefail
+cd "$(dirname "$0")/.."
+bash scripts/setup.sh
+bash scripts/backend.sh
+trap 'bash scripts/backend.sh stop' EXIT
+dotnet build example/Example.csproj -nologo -v q
+dotnet test tests/Dorridex.Tests.csproj -nologo --logger "console;verbosity=normal"
