@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Starts the backend in the background: PostgreSQL (database and user dorridex), the Parse Server
 # (server/) and the geocoder stand-in (stubs/geocoder); waits until both answer. "stop" ends them.
-# Their logs go to .run/.
+# Their logs go to .run/. With DORRIDEX_FRESH=1 the database and the files start empty.
 set -euo pipefail
 cd "$(dirname "$0")/.."
 mkdir -p .run
@@ -24,6 +24,10 @@ stop
 cluster=$(pg_lsclusters -h | awk 'NR==1 {print $1" "$2}')
 pg_ctlcluster $cluster start 2>/dev/null || true
 until su postgres -c "pg_isready -q"; do sleep 1; done
+if [ "${DORRIDEX_FRESH:-}" = 1 ]; then
+  su postgres -c "dropdb --if-exists dorridex"
+  rm -rf server/data/files
+fi
 su postgres -c "psql -tAc \"SELECT 1 FROM pg_roles WHERE rolname='dorridex'\"" | grep -q 1 ||
   su postgres -c "psql -qc \"CREATE ROLE dorridex LOGIN SUPERUSER PASSWORD 'dorridex'\""
 su postgres -c "psql -tAc \"SELECT 1 FROM pg_database WHERE datname='dorridex'\"" | grep -q 1 ||

@@ -3,7 +3,7 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 bash scripts/setup.sh
-bash scripts/backend.sh
+DORRIDEX_FRESH=1 bash scripts/backend.sh
 trap 'bash scripts/backend.sh stop' EXIT
 dotnet build example/Example.csproj -nologo -v q
 dotnet test tests/Dorridex.Tests.csproj -nologo --logger "console;verbosity=normal"

@@ -80,6 +80,8 @@ async function unknownEmailOnReset(request, response, next) {
     appName: 'Dorridex',
     emailAdapter: mailAdapter,
     allowClientClassCreation: false,
+    // Users read each other's profiles (the match lists query users).
+    enforcePrivateUsers: false,
     passwordPolicy: { resetPasswordSuccessOnInvalidEmail: false },
     logLevel: 'warn',
   });

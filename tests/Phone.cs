@@ -184,6 +184,43 @@ namespace Dorridex.Tests
         }
 
         /// <summary>
+        /// Taps the button of the page on screen that shows this text.
+        /// </summary>
+        public static Task Click(string text)
+        {
+            return OnMain(() =>
+            {
+                var button = Descendants(Screen).OfType<Button>().First(b => b.Text == text && b.IsEnabled);
+                ((IButtonController)button).SendClicked();
+            });
+        }
+
+        public static System.Collections.Generic.IEnumerable<Element> Descendants(Element element)
+        {
+            yield return element;
+            foreach (var child in ((IElementController)element).LogicalChildren.ToList())
+                foreach (var descendant in Descendants(child))
+                    yield return descendant;
+        }
+
+        /// <summary>
+        /// The view model of the page on screen.
+        /// </summary>
+        public static T Model<T>()
+        {
+            return (T)Screen.BindingContext;
+        }
+
+        /// <summary>
+        /// Answers the next dialogs, in turn, with these buttons.
+        /// </summary>
+        public static void WillAnswer(params string[] answers)
+        {
+            foreach (var answer in answers)
+                DeviceScreen.Answers.Enqueue(answer);
+        }
+
+        /// <summary>
         /// Taps a button of the page on screen by its command's name.
         /// </summary>
         public static Task Tap(string commandName)
@@ -246,6 +283,20 @@ namespace Dorridex.Tests
                 ["isActive"] = true
             });
             return (string)user["objectId"];
+        }
+
+        /// <summary>
+        /// A user made on the server, then signed in through the app's service (as the log-in page
+        /// does) and the app restarted, as a signed-in user finds it.
+        /// </summary>
+        public static async Task<string> StartSignedInAsync(string firstName = "Me", string gps = Paris)
+        {
+            var email = NewEmail();
+            await CreateUserAsync(firstName, "Paris", "Paris", "France", email);
+            await StartAsync(gps: gps);
+            var id = await SignInAsync(email);
+            await StartAsync(gps: gps);
+            return id;
         }
 
         /// <summary>

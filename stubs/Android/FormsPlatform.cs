@@ -481,8 +481,12 @@ namespace Xamarin.Forms.Platform.Android
 
             foreach (var page in path)
                 Watch(page);
-            foreach (var element in Shown(root))
+            foreach (var element in Shown(root).ToList())
+            {
+                if (element is VisualElement visual && !visual.IsPlatformEnabled)
+                    visual.IsPlatformEnabled = true;
                 CreateRenderer(element);
+            }
             foreach (var element in path.Concat(Shown(leaf)).ToList())
                 if (renderers.TryGetValue(element, out var renderer))
                     renderer.View.ViewTreeObserver.DispatchOnGlobalLayout();

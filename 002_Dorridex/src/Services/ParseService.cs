@@ -828,9 +828,10 @@ namespace Dorridex.Services
 
             if (_isChatUserEnabledListNeedsRefresh)
             {
-                // Unlike the sent and received lists, nothing is translated here. Rows whose
-                // enabled user was not included are dropped, so UserEnabled is never null below.
-                var chatuserquery = new ParseQuery<ChatEnabledUser>().WhereEqualTo("user", ParseUser.CurrentUser).Include("userEnabled");
+                // Unlike the sent and received lists, nothing is translated here. Only active rows
+                // are listed, so a removed chat user stays removed. Rows whose enabled user was not
+                // included are dropped, so UserEnabled is never null below.
+                var chatuserquery = new ParseQuery<ChatEnabledUser>().WhereEqualTo("user", ParseUser.CurrentUser).WhereEqualTo("isActive", true).Include("userEnabled");
                 var chatusers = await chatuserquery.FindAsync();
                 ChatUserEnabledList = chatusers.Where(u => u.UserEnabled != null).Cast<IChatEnabledUser>().ToList();
 
@@ -918,8 +919,7 @@ namespace Dorridex.Services
             {
                 ChatUserEnabledList.Remove(usertodisable);
             }
-            // The flag is set so the next read refetches, since the query does not filter on
-            // isActive.
+            // The flag is set so the next read refetches the active rows.
             _isChatUserEnabledListNeedsRefresh = true;
             return ServiceResult.CreateSuccess();
         }
