@@ -184,6 +184,24 @@ namespace Dorridex.Tests
         }
 
         /// <summary>
+        /// Starts the app signed out, as a new user finds it.
+        /// </summary>
+        public static async Task StartSignedOutAsync(string gps = Paris)
+        {
+            await StartAsync(gps: gps);
+            await OnMain(() => AppServices.Parse.LogoutAsync());
+            await StartAsync(gps: gps);
+        }
+
+        /// <summary>
+        /// Types into the entry of the page on screen that shows this placeholder.
+        /// </summary>
+        public static Task Type(string placeholder, string text)
+        {
+            return OnMain(() => Descendants(Screen).OfType<Entry>().First(e => e.Placeholder == placeholder).Text = text);
+        }
+
+        /// <summary>
         /// Taps the button of the page on screen that shows this text.
         /// </summary>
         public static Task Click(string text)

@@ -95,6 +95,51 @@ namespace Xamarin.Forms
         }
     }
 
+    /// <summary>
+    /// The app's own storage: a folder of the machine's temporary files.
+    /// </summary>
+    class IsolatedStorage : IIsolatedStorageFile
+    {
+        static readonly string Root = Path.Combine(Path.GetTempPath(), "dorridex-isolated-storage");
+
+        static string Full(string path)
+        {
+            return Path.Combine(Root, path);
+        }
+
+        public Task CreateDirectoryAsync(string path)
+        {
+            Directory.CreateDirectory(Full(path));
+            return Task.CompletedTask;
+        }
+
+        public Task<bool> GetDirectoryExistsAsync(string path)
+        {
+            return Task.FromResult(Directory.Exists(Full(path)));
+        }
+
+        public Task<bool> GetFileExistsAsync(string path)
+        {
+            return Task.FromResult(File.Exists(Full(path)));
+        }
+
+        public Task<DateTimeOffset> GetLastWriteTimeAsync(string path)
+        {
+            return Task.FromResult(new DateTimeOffset(File.GetLastWriteTimeUtc(Full(path))));
+        }
+
+        public Task<Stream> OpenFileAsync(string path, FileMode mode, FileAccess access)
+        {
+            return OpenFileAsync(path, mode, access, FileShare.Read);
+        }
+
+        public Task<Stream> OpenFileAsync(string path, FileMode mode, FileAccess access, FileShare share)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Full(path)));
+            return Task.FromResult<Stream>(new FileStream(Full(path), mode, access, share));
+        }
+    }
+
     class StandInPlatformServices : Xamarin.Forms.Internals.IPlatformServices
     {
         static readonly HttpClient Http = new HttpClient();
@@ -157,7 +202,7 @@ namespace Xamarin.Forms
 
         public IIsolatedStorageFile GetUserStoreForApplication()
         {
-            throw new NotSupportedException("The stand-in device has no isolated storage.");
+            return new IsolatedStorage();
         }
 
         public void OpenUriAction(Uri uri)

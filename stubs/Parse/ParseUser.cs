@@ -20,18 +20,21 @@ namespace Parse
 
         internal string SessionToken { get; private set; }
 
+        [ParseFieldName("username")]
         public string Username
         {
             get { return GetProperty<string>("Username"); }
             set { SetProperty(value, "Username"); }
         }
 
+        [ParseFieldName("email")]
         public string Email
         {
             get { return GetProperty<string>("Email"); }
             set { SetProperty(value, "Email"); }
         }
 
+        [ParseFieldName("password")]
         public string Password
         {
             set { SetProperty(value, "Password"); }
@@ -224,10 +227,11 @@ namespace Parse
             }
         }
 
+        [ParseFieldName("channels")]
         public IEnumerable<string> Channels
         {
             get { return GetProperty<IList<string>>("Channels"); }
-            set { this["channels"] = value?.ToList(); }
+            set { SetProperty(value?.ToList(), "Channels"); }
         }
     }
 
