@@ -6,4 +6,4 @@ bash scripts/setup.sh
 DORRIDEX_FRESH=1 bash scripts/backend.sh
 trap 'bash scripts/backend.sh stop' EXIT
 dotnet build example/Example.csproj -nologo -v q
-dotnet test tests/Dorridex.Tests.csproj -nologo --logger "console;verbosity=normal"
+dotnet test tests/Dorridex.Tests.csproj -nologo --blame-hang-timeout 5m --logger "console;verbosity=normal"

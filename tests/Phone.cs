@@ -157,6 +157,20 @@ namespace Dorridex.Tests
         }
 
         /// <summary>
+        /// Waits until the server's row holds the condition.
+        /// </summary>
+        public static async Task WaitForRow(string className, string id, Func<JObject, bool> condition, int seconds = 20)
+        {
+            var until = DateTime.UtcNow.AddSeconds(seconds);
+            while (!condition((JObject)(await Rows(className, new JObject { ["objectId"] = id }))[0]))
+            {
+                if (DateTime.UtcNow > until)
+                    throw new TimeoutException("The " + className + " row " + id + " is still not so after " + seconds + " s");
+                await Task.Delay(100);
+            }
+        }
+
+        /// <summary>
         /// Waits until a page of that type is on screen.
         /// </summary>
         public static async Task<T> WaitForScreen<T>() where T : Page
@@ -315,6 +329,47 @@ namespace Dorridex.Tests
             var id = await SignInAsync(email);
             await StartAsync(gps: gps);
             return id;
+        }
+
+        /// <summary>
+        /// A JPEG stored on the server as a file: its JSON, for a row.
+        /// </summary>
+        public static async Task<JObject> UploadPictureAsync()
+        {
+            var request = new HttpRequestMessage(HttpMethod.Post, ServerUrl + "files/answer.jpg") { Content = new ByteArrayContent(File.ReadAllBytes(Picture)) };
+            request.Headers.Add("X-Parse-Application-Id", "YOUR_PARSE_APPLICATION_ID");
+            request.Headers.Add("X-Parse-Master-Key", "dorridex-master-key");
+            request.Content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("image/jpeg");
+            var file = JObject.Parse(await (await Http.SendAsync(request)).Content.ReadAsStringAsync());
+            return new JObject { ["__type"] = "File", ["name"] = file["name"], ["url"] = file["url"] };
+        }
+
+        public static async Task<string> ChallengeIdAsync(int weight)
+        {
+            return (string)(await Rows("Challenge", new JObject { ["weight"] = weight }))[0]["objectId"];
+        }
+
+        /// <summary>
+        /// A challenge from one user to another, made on the server, answered when asked: its id.
+        /// </summary>
+        public static async Task<string> SendChallengeAsync(string from, string to, int weight = 1, bool answered = false)
+        {
+            var row = new JObject
+            {
+                ["fromUser"] = Pointer("_User", from),
+                ["toUser"] = Pointer("_User", to),
+                ["challenge"] = Pointer("Challenge", await ChallengeIdAsync(weight)),
+                ["isReadByRecipient"] = false,
+                ["isAnswerReadBySender"] = false
+            };
+            if (answered)
+                row["answerImage"] = await UploadPictureAsync();
+            return (string)(await Server(HttpMethod.Post, "classes/UserChallenge", row))["objectId"];
+        }
+
+        public static async Task<string> InsertAsync(string className, JObject row)
+        {
+            return (string)(await Server(HttpMethod.Post, "classes/" + className, row))["objectId"];
         }
 
         /// <summary>
