@@ -53,6 +53,8 @@ namespace Dorridex.ViewModels
             get { return _selectedChatUser; }
             set
             {
+                if (_selectedChatUser == value)
+                    return;
                 _selectedChatUser = value;
                 OnPropertyChanged("SelectedChatUser");
                 if (value != null)
