@@ -78,21 +78,21 @@ namespace Dorridex.Droid.Renderers
             // the change even if the page changes again within 200 ms.
             int index = Element.Children.IndexOf (Element.CurrentPage);
 
-            // The icons are set after a short wait and on the main thread, so the write below runs
-            // before they are applied.
+            // The previous tab is taken before the new one is recorded, so the icons set after the
+            // wait unselect the tab that was selected.
+            int oldIndex = _oldSelectedPage;
+            _oldSelectedPage = index;
+
+            // The icons are set after a short wait and on the main thread.
             await Task.Delay (200);
             Device.BeginInvokeOnMainThread (() => 
             {
-                if (_oldSelectedPage >= 0) {
-                    _activity.ActionBar.GetTabAt (_oldSelectedPage).SetIcon (_unselectedIcons [_oldSelectedPage]);
+                if (oldIndex >= 0) {
+                    _activity.ActionBar.GetTabAt (oldIndex).SetIcon (_unselectedIcons [oldIndex]);
                 }
 
                 _activity.ActionBar.GetTabAt (index).SetIcon (_selectedIcons [index]);
             });
-
-            // Recorded right after the delay is scheduled, not when the icons land, so two quick
-            // changes can both read the same old index.
-            _oldSelectedPage = index;
         }
 
         protected override void OnVisibilityChanged(Android.Views.View changedView, [GeneratedEnum] ViewStates visibility)
