@@ -40,10 +40,15 @@ namespace Dorridex.Tests
         public async Task SignUpCreatesTheAccountWithItsPicture()
         {
             await FillProfileAsync();
+            var mark = Phone.LogLength;
+            await Phone.OnMain(() => Phone.Descendants(Phone.Screen).OfType<Xamarin.Forms.Label>().Single(l => l.Text == Strings.Conditions)
+                .GestureRecognizers.OfType<Xamarin.Forms.TapGestureRecognizer>().Single().Command.Execute(null));
+            await Phone.WaitForLog(mark, "[browser] http://www.conditions-app.example");
+
             var email = Phone.NewEmail();
             await Phone.Type(Strings.Email, email);
             await Phone.Type(Strings.Password, "secret1");
-            var mark = Phone.LogLength;
+            mark = Phone.LogLength;
             await Phone.Click(Strings.OK);
 
             await Phone.WaitForLog(mark, Strings.ProfileCreated, 40);

@@ -57,6 +57,31 @@ namespace Dorridex.Tests
         }
 
         [Fact]
+        public async Task AReceivedChallengeIsAnsweredWithOneOfMyPictures()
+        {
+            var bob = await Phone.CreateUserAsync("Bob", "London", "Greater London", "United Kingdom");
+            var me = await Phone.StartSignedInAsync();
+            var received = await Phone.SendChallengeAsync(bob, me);
+            var picture = await Phone.UploadPictureAsync();
+            await Phone.InsertAsync("UserImage", new JObject { ["user"] = Phone.Pointer("_User", me), ["image"] = picture, ["isActive"] = true });
+
+            await OpenChallengeTabAsync();
+            await Phone.Tap("ChallengesReceivedCommand");
+            var page = await Phone.WaitForScreen<ChallengeReceivedView>();
+            await Phone.WaitFor(() => page.ViewModel.CurrentChallenge?.Id == received);
+            await Phone.Tap("ExistingImageCommand");
+            var pictures = await Phone.WaitForScreen<SelectExistingPictureView>();
+            await Phone.WaitFor(() => pictures.ViewModel.UserImages?.Count == 1);
+            await Phone.OnMain(() => pictures.ViewModel.SelectedImage = pictures.ViewModel.UserImages[0]);
+
+            await Phone.WaitForScreen<StartChallengeView>();
+            var row = Assert.Single(await Phone.Rows("UserChallenge", new JObject { ["objectId"] = received }));
+            Assert.Equal((string)picture["url"], (string)row["answerImage"]["url"]);
+            await Phone.Tap("GoBackCommand");
+            await Phone.WaitForScreen<ChallengeReceivedView>();
+        }
+
+        [Fact]
         public async Task AnAnswerReceivedIsShownReadAndChallengedAgain()
         {
             var bob = await Phone.CreateUserAsync("Bob", "London", "Greater London", "United Kingdom");

@@ -39,6 +39,8 @@ namespace Xamarin.Forms
             Device.SetIdiom(TargetIdiom.Phone);
             DependencyService.Register<ISystemResourcesProvider, SystemResourcesProvider>();
             Registrar.RegisterAll(new[] { typeof(ExportRendererAttribute) });
+            // What Forms logs (binding errors among it) goes to the console.
+            Log.Listeners.Add(new DelegateLogListener((category, message) => DeviceScreen.Write("log", category + ": " + message)));
             IsInitialized = true;
         }
     }

@@ -37,6 +37,8 @@ namespace Dorridex.ViewModels
             get { return _selectedImage; }
             set
             {
+                if (_selectedImage == value)
+                    return;
                 _selectedImage = value;
                 OnPropertyChanged("SelectedImage");
                 if (value != null)
