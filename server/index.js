@@ -84,6 +84,7 @@ async function unknownEmailOnReset(request, response, next) {
     enforcePrivateUsers: false,
     passwordPolicy: { resetPasswordSuccessOnInvalidEmail: false },
     logLevel: 'warn',
+    logsFolder: path.join(__dirname, 'data', 'logs'),
   });
   await server.start();
   const app = express();
