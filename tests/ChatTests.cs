@@ -70,6 +70,7 @@ namespace Dorridex.Tests
             var (bob, me) = await ChatWithBobAsync();
             await MessageAsync(me, bob, "hello");
             var fromBob = await MessageAsync(bob, me, "hi");
+            await Phone.SendChallengeAsync(me, bob, answered: true);
             await RefreshAsync();
 
             var list = await OpenChatTabAsync();
@@ -79,6 +80,7 @@ namespace Dorridex.Tests
             await Phone.WaitFor(() => chat.ViewModel.Messages.Count == 2);
             Assert.Equal(new[] { "hello", "hi" }, chat.ViewModel.Messages.Select(m => m.Message));
             Assert.True(chat.ViewModel.Messages[0].IsSentByCurrentUser);
+            Assert.Single(chat.ViewModel.UserImages);
             await Phone.WaitForRow("ChatMessage", fromBob, r => (bool)r["isRead"]);
 
             await Phone.OnMain(() => chat.ViewModel.NewMessageCommand.Execute(""));

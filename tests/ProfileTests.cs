@@ -39,9 +39,8 @@ namespace Dorridex.Tests
             await Phone.OnMain(() => profile.ViewModel.LoadDataAsync());
             var second = profile.ViewModel.UserImages.Single(i => i.Id != first.Id);
             await Phone.OnMain(() => profile.ViewModel.MakeMainCommand.Execute(second));
-            await Phone.WaitFor(() => profile.ViewModel.User.ImageUrl == second.Url);
-            var user = Assert.Single(await Phone.Rows("_User", new JObject { ["objectId"] = me }));
-            Assert.Equal(second.Url.ToString(), (string)user["image"]["url"]);
+            await Phone.WaitForRow("_User", me, r => (string)r["image"]["url"] == second.Url.ToString());
+            Assert.Equal(second.Url, profile.ViewModel.User.ImageUrl);
 
             await Phone.OnMain(() => profile.ViewModel.RemoveImageCommand.Execute(first));
             await Phone.WaitFor(() => profile.ViewModel.UserImages.Count == 1);

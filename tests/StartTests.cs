@@ -25,6 +25,7 @@ namespace Dorridex.Tests
             Assert.Equal("France", AppProperties.UserLastKnownLocation.Country);
             var locations = await Phone.Rows("UserLocation", new JObject { ["userId"] = userId });
             Assert.Contains(locations, l => (string)l["city"] == "Lyon");
+            Assert.Single(await Phone.Rows("_Installation", new JObject { ["channels"] = new JObject { ["$all"] = new JArray("P" + userId) } }));
             Assert.Equal(4, AppServices.Parse.Challenges.Count);
             Assert.Contains(AppServices.Parse.Challenges, c => c.FromLabel == "Show me your best smile");
         }
