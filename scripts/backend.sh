@@ -22,8 +22,15 @@ fi
 stop
 
 cluster=$(pg_lsclusters -h | awk 'NR==1 {print $1" "$2}')
+if [ -z "$cluster" ]; then
+  pg_createcluster "$(ls /usr/lib/postgresql | sort -n | tail -1)" main >/dev/null
+  cluster=$(pg_lsclusters -h | awk 'NR==1 {print $1" "$2}')
+fi
 pg_ctlcluster $cluster start 2>/dev/null || true
-until su postgres -c "pg_isready -q"; do sleep 1; done
+for i in $(seq 1 30); do
+  su postgres -c "pg_isready -q" && break
+  sleep 1
+done
 if [ "${DORRIDEX_FRESH:-}" = 1 ]; then
   su postgres -c "dropdb --if-exists dorridex"
   rm -rf server/data/files

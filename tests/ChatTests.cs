@@ -46,8 +46,10 @@ namespace Dorridex.Tests
             await RefreshAsync();
 
             var list = await OpenChatTabAsync();
-            await Phone.WaitFor(() => list.ChatUsers?.Count == 1 && list.UnreadCount == 1);
-            var bobRow = list.ChatUsers[0];
+            await RefreshAsync();
+            await Phone.OnMain(() => list.LoadDataAsync());
+            Assert.Equal(1, list.UnreadCount);
+            var bobRow = Assert.Single(list.ChatUsers);
             Assert.Equal(bob, bobRow.UserEnabled.Id);
             Assert.True(bobRow.NewMessageToRead);
 

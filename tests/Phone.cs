@@ -89,6 +89,19 @@ namespace Dorridex.Tests
             await WaitFor(() => MainView != null && Screen != null && Screen.Parent is NavigationPage);
         }
 
+        /// <summary>
+        /// Waits until the device has written nothing for half a second.
+        /// </summary>
+        public static async Task SettleAsync()
+        {
+            var length = -1;
+            while (length != LogLength)
+            {
+                length = LogLength;
+                await Task.Delay(500);
+            }
+        }
+
         public static Task PauseAsync()
         {
             return OnMain(() =>

@@ -19,7 +19,9 @@ namespace Dorridex.Tests
     {
         static async Task<string[]> RunAsync(string network, Func<Task> action, bool forceHud = false)
         {
-            await Phone.StartAsync();
+            if (Phone.Activity == null)
+                await Phone.StartAsync();
+            await Phone.SettleAsync();
             var mark = Phone.LogLength;
             Environment.SetEnvironmentVariable("DORRIDEX_NETWORK", network);
             try
