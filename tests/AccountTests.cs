@@ -29,11 +29,17 @@ namespace Dorridex.Tests
             await Phone.WaitForScreen<ConfirmProfileImageView>();
             await Phone.Click(Strings.OK);
             await Phone.WaitForScreen<EditProfileView>();
+            var mark = Phone.LogLength;
+            await Phone.Click(Strings.OK);
+            await Phone.WaitForLog(mark, Strings.ValidationFirstName + "\n" + Strings.ValidationAge + "\n" + Strings.ValidationGender);
             await Phone.Type(Strings.FirstName, "Zoe");
             await Phone.Type(Strings.Age, "28");
             await Phone.Click(Strings.Woman);
             await Phone.Click(Strings.OK);
             await Phone.WaitForScreen<SignUpView>();
+            mark = Phone.LogLength;
+            await Phone.Click(Strings.OK);
+            await Phone.WaitForLog(mark, Strings.ValidationEmail + "\n" + Strings.ValidationPassword);
         }
 
         [Fact]

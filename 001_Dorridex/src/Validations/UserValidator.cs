@@ -19,7 +19,7 @@ namespace Dorridex.Validations
 
         public UserValidator(string password) : this()
         {
-            RuleFor(u => u.Email).NotEmpty().EmailAddress().WithMessage(Strings.ValidationEmail);
+            RuleFor(u => u.Email).NotEmpty().WithMessage(Strings.ValidationEmail).EmailAddress().WithMessage(Strings.ValidationEmail);
             RuleFor(u => password).NotEmpty().OverridePropertyName("Password").WithMessage(Strings.ValidationPassword);
         }
     }
