@@ -2,11 +2,17 @@
 // 127.0.0.1 only. Password-reset mail goes to a mail stand-in that writes it to this log. On start
 // it lays out the app's classes (schema.json) and, when the Challenge class is empty, the seed rows
 // (seed.json).
-// Settings: DORRIDEX_DATABASE_URI, DORRIDEX_SERVER_PORT, DORRIDEX_FILES.
+// Settings: DORRIDEX_DATABASE_URI, DORRIDEX_SERVER_PORT, DORRIDEX_SERVER_DATA.
+const fs = require('fs');
 const path = require('path');
 const express = require('express');
 const { ParseServer } = require('parse-server');
 const FSFilesAdapter = require('@parse/fs-files-adapter');
+
+// The server keeps its files (files/) and logs (logs/) in its data folder.
+const dataDir = path.resolve(process.env.DORRIDEX_SERVER_DATA || path.join(__dirname, 'data'));
+fs.mkdirSync(dataDir, { recursive: true });
+process.chdir(dataDir);
 
 const port = Number(process.env.DORRIDEX_SERVER_PORT || 1337);
 const serverURL = `http://127.0.0.1:${port}/1`;
@@ -73,7 +79,7 @@ async function unknownEmailOnReset(request, response, next) {
     dotNetKey: 'YOUR_PARSE_CLIENT_KEY',
     masterKeyIps: ['127.0.0.1', '::1'],
     databaseURI: process.env.DORRIDEX_DATABASE_URI || 'postgres://dorridex:dorridex@127.0.0.1:5432/dorridex',
-    filesAdapter: new FSFilesAdapter({ filesSubDirectory: path.resolve(process.env.DORRIDEX_FILES || path.join(__dirname, 'data', 'files')) }),
+    filesAdapter: new FSFilesAdapter(),
     serverURL,
     publicServerURL: serverURL,
     mountPath: '/1',
@@ -84,7 +90,7 @@ async function unknownEmailOnReset(request, response, next) {
     enforcePrivateUsers: false,
     passwordPolicy: { resetPasswordSuccessOnInvalidEmail: false },
     logLevel: 'warn',
-    logsFolder: path.join(__dirname, 'data', 'logs'),
+    logsFolder: 'logs',
   });
   await server.start();
   const app = express();
