@@ -5,14 +5,15 @@
 // Settings: DORRIDEX_DATABASE_URI, DORRIDEX_SERVER_PORT, DORRIDEX_SERVER_DATA.
 const fs = require('fs');
 const path = require('path');
-const express = require('express');
-const { ParseServer } = require('parse-server');
-const FSFilesAdapter = require('@parse/fs-files-adapter');
 
 // The server keeps its files (files/) and logs (logs/) in its data folder.
 const dataDir = path.resolve(process.env.DORRIDEX_SERVER_DATA || path.join(__dirname, 'data'));
 fs.mkdirSync(dataDir, { recursive: true });
 process.chdir(dataDir);
+
+const express = require('express');
+const { ParseServer } = require('parse-server');
+const FSFilesAdapter = require('@parse/fs-files-adapter');
 
 const port = Number(process.env.DORRIDEX_SERVER_PORT || 1337);
 const serverURL = `http://127.0.0.1:${port}/1`;

@@ -54,6 +54,7 @@ namespace Dorridex.Tests
 
             await Phone.OnMain(() => Phone.MainView.SelectProfilePage());
             var profile = await Phone.WaitForScreen<ProfileView>();
+            await Phone.OnMain(() => profile.ViewModel.LoadDataAsync());
             var list = Phone.Descendants(profile).OfType<ListView>().Single();
             await Phone.WaitFor(() => ((ITemplatedItemsView<Cell>)list).TemplatedItems.Count == 1);
             var button = ((ViewCell)((ITemplatedItemsView<Cell>)list).TemplatedItems[0]).View.LogicalChildren.OfType<ListButton>().First();
