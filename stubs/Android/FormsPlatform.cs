@@ -528,13 +528,14 @@ namespace Xamarin.Forms.Platform.Android
 
             foreach (var page in path)
                 Watch(page);
-            foreach (var element in Shown(root).ToList())
+            var shown = Shown(root).ToList();
+            foreach (var element in shown)
             {
                 if (element is VisualElement visual && !visual.IsPlatformEnabled)
                     visual.IsPlatformEnabled = true;
                 CreateRenderer(element);
             }
-            foreach (var element in path.Concat(Shown(leaf)).ToList())
+            foreach (var element in shown)
                 if (renderers.TryGetValue(element, out var renderer))
                     renderer.View.ViewTreeObserver.DispatchOnGlobalLayout();
         }
