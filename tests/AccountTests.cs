@@ -27,6 +27,14 @@ namespace Dorridex.Tests
             await Phone.WaitFor(() => Phone.Screen.Width > 0);
             await Phone.Click(Strings.OK);
             await Phone.WaitForScreen<ConfirmProfileImageView>();
+            await Phone.Click(Strings.Reshoot);
+            await Phone.WaitForScreen<ProfileImageMethodSelectionView>();
+            Assert.Single(Phone.MainView.ProfilePage.Navigation.NavigationStack);
+            Phone.WillAnswer(Strings.TakeNewPic);
+            await Phone.Click(Strings.TakeOrChoosePic);
+            await Phone.WaitForScreen<ImageCroppingView>();
+            await Phone.Click(Strings.OK);
+            await Phone.WaitForScreen<ConfirmProfileImageView>();
             await Phone.Click(Strings.OK);
             await Phone.WaitForScreen<EditProfileView>();
             var mark = Phone.LogLength;

@@ -15,7 +15,7 @@ namespace Dorridex.Tests
         {
             var match = Phone.Model<MatchViewModel>();
             await Phone.WaitFor(() => match.WorldProfiles.Any(u => u.Id == other));
-            await Phone.OnMain(() => match.WorldProfileSelected = match.WorldProfiles.First(u => u.Id == other));
+            await Phone.OnMain(() => ((Xamarin.Forms.ListView)Phone.Screen.FindByName("WorldListView")).SelectedItem = match.WorldProfiles.First(u => u.Id == other));
             var page = await Phone.WaitForScreen<StartChallengeView>();
             await Phone.WaitFor(() => page.ViewModel.Challenges != null && page.ViewModel.Challenges.Any());
             return page.ViewModel;

@@ -59,6 +59,8 @@ namespace Dorridex.Tests
             Assert.False(bobRow.NewMessageToRead);
             await Phone.Tap("GoBackCommand");
             await Phone.WaitForScreen<ChatUserListView>();
+            await Phone.OnMain(() => Parse.ParsePush.DeliverPush("{\"notificationtype\":\"3\",\"from\":\"" + bob + "\"}"));
+            await Phone.WaitFor(() => list.ChatUsers.Single().NewMessageToRead);
 
             await Phone.OnMain(() => list.RemoveCommand.Execute(bobRow));
             await Phone.WaitFor(() => list.ChatUsers.Count == 0);

@@ -1,5 +1,6 @@
 using System.Linq;
 using System.Net.Http;
+using System.Reflection;
 using System.Threading.Tasks;
 using Dorridex.Droid;
 using Dorridex.Models;
@@ -67,6 +68,12 @@ namespace Dorridex.Tests
             await Phone.WaitForLog(mark, "[loading] Loading");
             Assert.True(MainActivity.IsInForeground);
             Assert.IsType<MatchView>(Phone.Screen);
+
+            // A second start of the app reads this device's installation from its storage again;
+            // a log-in then sets this device's channel.
+            typeof(Parse.ParseInstallation).GetField("current", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            var other = await Phone.StartSignedInAsync("Other");
+            Assert.Single(await Phone.Rows("_Installation", new JObject { ["channels"] = new JObject { ["$all"] = new JArray("P" + other) } }));
         }
     }
 }

@@ -63,14 +63,14 @@ namespace Dorridex.Tests
             await Phone.WaitFor(() => match.WorldProfiles.Any(u => u.Id == other));
 
             var mark = Phone.LogLength;
-            await Phone.OnMain(() => match.WorldProfileSelected = match.WorldProfiles.First(u => u.Id == other));
+            await Phone.OnMain(() => ((Xamarin.Forms.ListView)Phone.Screen.FindByName("WorldListView")).SelectedItem = match.WorldProfiles.First(u => u.Id == other));
             await Phone.WaitForLog(mark, Strings.CreateYourProfile);
             Assert.IsType<MatchView>(Phone.Screen);
 
             await Phone.StartSignedInAsync();
             match = Phone.Model<MatchViewModel>();
             await Phone.WaitFor(() => match.WorldProfiles.Any(u => u.Id == other));
-            await Phone.OnMain(() => match.WorldProfileSelected = match.WorldProfiles.First(u => u.Id == other));
+            await Phone.OnMain(() => ((Xamarin.Forms.ListView)Phone.Screen.FindByName("WorldListView")).SelectedItem = match.WorldProfiles.First(u => u.Id == other));
             var page = await Phone.WaitForScreen<StartChallengeView>();
             await Phone.WaitFor(() => page.ViewModel.SelectedUser != null);
             Assert.Equal(other, page.ViewModel.SelectedUser.Id);

@@ -36,7 +36,9 @@ namespace Dorridex.Tests
             await Phone.WaitForRow("UserChallenge", received, r => (bool)r["isReadByRecipient"]);
 
             Phone.WillAnswer(Strings.TakeNewPic);
+            var mark = Phone.LogLength;
             await Phone.Tap("CameraCommand");
+            await Phone.WaitForLog(mark, "[actionsheet] Choose a picture to show your best smile | ");
             await Phone.WaitForScreen<ImageCroppingView>();
             await Phone.WaitFor(() => Phone.Screen.Width > 0);
             await Phone.Click(Strings.OK);
@@ -52,8 +54,7 @@ namespace Dorridex.Tests
 
             await Phone.Tap("GoBackCommand");
             await Phone.WaitForScreen<ChallengeReceivedView>();
-            await Phone.Tap("NextChallengesCommand");
-            await Phone.WaitFor(() => page.ViewModel.ShowChallengeAgain);
+            await Phone.WaitFor(() => page.ViewModel.ShowChallengeAgain && !page.ViewModel.ShowAnswerChallenge);
         }
 
         [Fact]

@@ -108,6 +108,17 @@ namespace Dorridex.Tests
             Assert.Equal(312.291 * 1.2, crop.CroppingBox.Width, 3);
             Assert.Equal(150 * 1.2, crop.CroppingBox.Height, 3);
             Assert.Equal(new Point(200, 300), crop.CroppingBox.Center);
+
+            // The same spread in four moves: each factor is relative to the previous move
+            // (1.25, 1.2, 7/6, 8/7), and the box grows by a fifth of each.
+            await Phone.OnMain(() =>
+            {
+                renderer.DispatchTouchEvent(Touch(60, MotionEventActions.PointerUp, 100, 300, 300, 300));
+                renderer.DispatchTouchEvent(Touch(70, MotionEventActions.PointerDown, 150, 300, 250, 300));
+                for (var step = 1; step <= 4; step++)
+                    renderer.DispatchTouchEvent(Touch(70 + 10 * step, MotionEventActions.Move, 150 - 12.5f * step, 300, 250 + 12.5f * step, 300));
+            });
+            Assert.Equal(312.291 * (1.2 + (0.25 + 0.2 + 1 / 6.0 + 1 / 7.0) / 5), crop.CroppingBox.Width, 3);
         }
     }
 }

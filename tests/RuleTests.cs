@@ -101,9 +101,13 @@ namespace Dorridex.Tests
             Assert.True(model.ShowAnswerChallenge);
 
             await Phone.OnMain(() => model.Initialize(new List<IUserChallenge>()));
+            var mark = Phone.LogLength;
+            await Phone.OnMain(() => model.NextChallengesCommand.Execute(null));
+            await Phone.OnMain(() => { });
+            Assert.DoesNotContain(Phone.LogSince(mark), l => l.StartsWith("[crash]"));
             Assert.Null(model.CurrentChallenge);
             Assert.True(model.ShowTip);
-            Assert.False(model.ShowAnswerChallenge || model.ShowChallengeAgain);
+            Assert.False(model.ShowAnswerChallenge || model.ShowChallengeAgain || model.ShowNavigationArrows);
         }
 
         [Fact]
@@ -120,6 +124,10 @@ namespace Dorridex.Tests
             Assert.Same(answered[1], model.CurrentAnswer);
 
             await Phone.OnMain(() => model.Initialize(Challenges(2)));
+            var mark = Phone.LogLength;
+            await Phone.OnMain(() => model.NextAnswerCommand.Execute(null));
+            await Phone.OnMain(() => { });
+            Assert.DoesNotContain(Phone.LogSince(mark), l => l.StartsWith("[crash]"));
             Assert.Null(model.CurrentAnswer);
             Assert.True(model.ShowTip);
         }

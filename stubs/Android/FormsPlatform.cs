@@ -548,6 +548,10 @@ namespace Xamarin.Forms.Platform.Android
             switch (element)
             {
                 case NavigationPage navigation:
+                    var requests = (INavigationPageController)navigation;
+                    requests.PushRequested += (s, e) => e.Task = CompleteLater();
+                    requests.PopRequested += (s, e) => e.Task = CompleteLater();
+                    requests.PopToRootRequested += (s, e) => e.Task = CompleteLater();
                     navigation.Pushed += (s, e) => RefreshLater();
                     navigation.Popped += (s, e) => RefreshLater();
                     navigation.PoppedToRoot += (s, e) => RefreshLater();
@@ -566,6 +570,17 @@ namespace Xamarin.Forms.Platform.Android
                     break;
             }
             element.DescendantAdded += (s, e) => RefreshLater();
+        }
+
+        /// <summary>
+        /// Completes a navigation request on a later turn of the main thread, as the renderer does
+        /// after its transition, so a second request waits for the first.
+        /// </summary>
+        static Task<bool> CompleteLater()
+        {
+            var done = new TaskCompletionSource<bool>();
+            global::Android.App.Application.SynchronizationContext.Post(_ => done.SetResult(true), null);
+            return done.Task;
         }
 
         /// <summary>

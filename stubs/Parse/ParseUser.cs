@@ -227,6 +227,15 @@ namespace Parse
             }
         }
 
+        /// <summary>
+        /// Every save names the device by its installation id, as the server finds the row by it.
+        /// </summary>
+        public override Task SaveAsync()
+        {
+            this["installationId"] = this["installationId"];
+            return base.SaveAsync();
+        }
+
         [ParseFieldName("channels")]
         public IEnumerable<string> Channels
         {

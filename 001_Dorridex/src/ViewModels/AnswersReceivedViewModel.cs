@@ -143,8 +143,7 @@ namespace Dorridex.ViewModels
         async Task SelectChallengeReceivedToShowAsync()
         {
             // Paging wraps around. Going back from 0 lands on the last answer, and going forward
-            // past the end returns to 0. With an empty list the first branch sets the index to -1,
-            // and the second branch leaves it there.
+            // past the end returns to 0. With an empty list both branches keep the index at -1.
             if (_answersReceivedIndex < 0)
             {
                 _answersReceivedIndex =
@@ -152,7 +151,7 @@ namespace Dorridex.ViewModels
             }
             if (_answersReceivedIndex > _answersReceivedList.Count - 1)
             {
-                _answersReceivedIndex = 0;
+                _answersReceivedIndex = Math.Min(0, _answersReceivedList.Count - 1);
             }
 
             // The index is -1 only when the list is empty. In that case no answer is shown and the

@@ -81,6 +81,10 @@ namespace Dorridex.ViewModels
 
 		}
 
+		public bool ShowNavigationArrows {
+			get { return _currentChallenge != null; }
+		}
+
 		public IUser SendingUser {
 			get { 
 				return _sendingUser;
@@ -263,7 +267,7 @@ namespace Dorridex.ViewModels
 				_challengeReceivedIndex = _challengesReceivedList.Count - 1;
 			
 			if (_challengeReceivedIndex > _challengesReceivedList.Count - 1)
-				_challengeReceivedIndex = 0;
+				_challengeReceivedIndex = Math.Min(0, _challengesReceivedList.Count - 1);
 
 			if (_challengeReceivedIndex >= 0) {
 				CurrentChallenge = _challengesReceivedList [_challengeReceivedIndex];
@@ -293,8 +297,16 @@ namespace Dorridex.ViewModels
 				SendingUser = null;
 			}
 
-			// Exactly one panel state applies: the tip when nothing is shown, answering for
-			// unanswered challenges, challenging again for answered ones.
+			ShowChallengeState();
+		}
+
+		/// <summary>
+		/// Exactly one panel state applies: the tip when nothing is shown, answering for
+		/// unanswered challenges, challenging again for answered ones. The view shows it again
+		/// when it reappears, as the challenge may have been answered meanwhile.
+		/// </summary>
+		internal void ShowChallengeState()
+		{
 			ShowTip = CurrentChallenge == null;
 			ShowAnswerChallenge = (CurrentChallenge != null) && !CurrentChallenge.IsAnswered;
 			ShowChallengeAgain = (CurrentChallenge != null) && (!ShowAnswerChallenge);

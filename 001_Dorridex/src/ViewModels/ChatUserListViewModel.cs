@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using Dorridex.Models;
@@ -25,7 +26,14 @@ namespace Dorridex.ViewModels
 
             foreach (var message in new[] { "ChatMessageViewed", "AppResumed", "UserLoggedIn", "UserLoggedOut" })
                 MessagingCenter.Subscribe<App>(this, message, async _ => await LoadDataAsync());
-            MessagingCenter.Subscribe<App, NotificationReceivedEventArgs>(this, "NotificationReceived", async (s, e) => await LoadDataAsync());
+            MessagingCenter.Subscribe<App, NotificationReceivedEventArgs>(this, "NotificationReceived", async (s, e) =>
+            {
+                await LoadDataAsync();
+                // The service keeps its rows on a new message, so the sender's row is marked here.
+                if (e.NotificationType == NotificationType.NewMessage)
+                    foreach (var chatUser in (ChatUsers ?? new List<IChatEnabledUser>()).Where(u => u.UserEnabled.Id == e.FromUser))
+                        chatUser.NewMessageToRead = true;
+            });
         }
 
         public List<IChatEnabledUser> ChatUsers

@@ -17,5 +17,11 @@ namespace Dorridex.Views
 			ViewModel.View = this;
 			ViewModel.Initialize(challengesReceived);
 		}
+
+		protected override void OnAppearing()
+		{
+			base.OnAppearing();
+			ViewModel.ShowChallengeState();
+		}
 	}
 }

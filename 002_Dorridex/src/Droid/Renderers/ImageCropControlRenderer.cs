@@ -131,7 +131,7 @@ namespace Dorridex.Droid.Renderers
         {
             _control.UpdateCropRectangleSize(detector.ScaleFactor);
             System.Console.WriteLine("SCALE : " + detector.ScaleFactor);
-            return base.OnScale(detector);
+            return true;
         }
     }
 
