@@ -57,8 +57,13 @@ namespace Dorridex.Tests
             var chat = await Phone.WaitForScreen<ChatView>();
             Assert.Equal(bob, chat.ViewModel.UserId);
             Assert.False(bobRow.NewMessageToRead);
+            await MessageAsync(bob, me, "still there?");
+            await Phone.OnMain(() => Parse.ParsePush.DeliverPush("{\"notificationtype\":\"3\",\"from\":\"" + bob + "\"}"));
+            await Phone.WaitFor(() => chat.ViewModel.Messages.Any(m => m.Message == "still there?"));
+            await Phone.SettleAsync();
             await Phone.Tap("GoBackCommand");
             await Phone.WaitForScreen<ChatUserListView>();
+            Assert.False(list.ChatUsers.Single().NewMessageToRead);
             await Phone.OnMain(() => Parse.ParsePush.DeliverPush("{\"notificationtype\":\"3\",\"from\":\"" + bob + "\"}"));
             await Phone.WaitFor(() => list.ChatUsers.Single().NewMessageToRead);
 

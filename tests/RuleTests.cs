@@ -115,9 +115,11 @@ namespace Dorridex.Tests
         {
             await Phone.StartAsync();
             var answered = Challenges(2, answered: true);
-            var model = new AnswersReceivedViewModel();
-            await Phone.OnMain(() => model.Initialize(Challenges(2).Concat(answered).ToList()));
+            var view = await Phone.OnMain(() => Task.FromResult(new Views.AnswersReceivedView(Challenges(2).Concat(answered).ToList())));
+            var model = view.ViewModel;
+            var challengeAgain = Phone.Descendants(view).OfType<Button>().Single(b => b.Text == Strings.ChallengeAgain);
             Assert.Same(answered[1], model.CurrentAnswer);
+            Assert.True(challengeAgain.IsVisible);
             await Phone.OnMain(() => model.NextAnswerCommand.Execute(null));
             Assert.Same(answered[0], model.CurrentAnswer);
             await Phone.OnMain(() => model.PreviousAnswerCommand.Execute(null));
@@ -130,6 +132,7 @@ namespace Dorridex.Tests
             Assert.DoesNotContain(Phone.LogSince(mark), l => l.StartsWith("[crash]"));
             Assert.Null(model.CurrentAnswer);
             Assert.True(model.ShowTip);
+            Assert.False(challengeAgain.IsVisible);
         }
     }
 

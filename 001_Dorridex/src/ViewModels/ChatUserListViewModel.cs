@@ -29,8 +29,11 @@ namespace Dorridex.ViewModels
             MessagingCenter.Subscribe<App, NotificationReceivedEventArgs>(this, "NotificationReceived", async (s, e) =>
             {
                 await LoadDataAsync();
-                // The service keeps its rows on a new message, so the sender's row is marked here.
-                if (e.NotificationType == NotificationType.NewMessage)
+                // The service keeps its rows on a new message, so the sender's row is marked here,
+                // unless the sender's chat is on screen and has read it (ChatView's own test).
+                var chat = NavigationService.NavigationStack.LastOrDefault() as ChatView;
+                var read = chat != null && chat.ViewModel.UserId == e.FromUser && DependencyService.Get<IAppStatus>().IsInForeground;
+                if (e.NotificationType == NotificationType.NewMessage && !read)
                     foreach (var chatUser in (ChatUsers ?? new List<IChatEnabledUser>()).Where(u => u.UserEnabled.Id == e.FromUser))
                         chatUser.NewMessageToRead = true;
             });
