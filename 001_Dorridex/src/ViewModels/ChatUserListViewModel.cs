@@ -30,12 +30,12 @@ namespace Dorridex.ViewModels
             {
                 await LoadDataAsync();
                 // The service keeps its rows on a new message, so the sender's row is marked here,
-                // unless the sender's chat is on screen and has read it (ChatView's own test).
+                // or left unmarked when the sender's chat is on screen and reads it (ChatView's own test).
                 var chat = NavigationService.NavigationStack.LastOrDefault() as ChatView;
                 var read = chat != null && chat.ViewModel.UserId == e.FromUser && DependencyService.Get<IAppStatus>().IsInForeground;
-                if (e.NotificationType == NotificationType.NewMessage && !read)
+                if (e.NotificationType == NotificationType.NewMessage)
                     foreach (var chatUser in (ChatUsers ?? new List<IChatEnabledUser>()).Where(u => u.UserEnabled.Id == e.FromUser))
-                        chatUser.NewMessageToRead = true;
+                        chatUser.NewMessageToRead = !read;
             });
         }
 
