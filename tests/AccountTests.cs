@@ -37,6 +37,14 @@ namespace Dorridex.Tests
             await Phone.WaitForScreen<ConfirmProfileImageView>();
             await Phone.Click(Strings.OK);
             await Phone.WaitForScreen<EditProfileView>();
+            // The picture loads again when the page is drawn again; the loader disposes each stream.
+            for (var load = 0; load < 2; load++)
+                using (var stream = await ((Xamarin.Forms.StreamImageSource)Phone.Model<EditProfileViewModel>().Image).Stream(System.Threading.CancellationToken.None))
+                using (var copy = new MemoryStream())
+                {
+                    await stream.CopyToAsync(copy);
+                    Assert.Equal(1245, SKBitmap.DecodeBounds(copy.ToArray()).Width);
+                }
             var mark = Phone.LogLength;
             await Phone.Click(Strings.OK);
             await Phone.WaitForLog(mark, Strings.ValidationFirstName + "\n" + Strings.ValidationAge + "\n" + Strings.ValidationGender);

@@ -1,5 +1,6 @@
 using System.Linq;
 using System.Threading.Tasks;
+using Dorridex.Resources;
 using Dorridex.ViewModels;
 using Dorridex.Views;
 using Newtonsoft.Json.Linq;
@@ -102,6 +103,14 @@ namespace Dorridex.Tests
             await MessageAsync(bob, me, "fine");
             await Phone.OnMain(() => Parse.ParsePush.DeliverPush("{\"notificationtype\":\"3\",\"from\":\"" + bob + "\"}"));
             await Phone.WaitFor(() => chat.ViewModel.Messages.Count == 4 && chat.ViewModel.Messages.Last().Message == "fine");
+
+            // Signed out, the newer messages can't be fetched: the chat says so.
+            await Phone.SettleAsync();
+            var mark = Phone.LogLength;
+            await Phone.OnMain(() => Parse.ParseUser.LogOut());
+            await Phone.OnMain(() => Parse.ParsePush.DeliverPush("{\"notificationtype\":\"3\",\"from\":\"" + bob + "\"}"));
+            await Phone.WaitForLog(mark, "[alert] " + Strings.ErrorTitle + " | " + Strings.ErrorLoadingMessages);
+            Assert.Equal(4, chat.ViewModel.Messages.Count);
         }
     }
 }

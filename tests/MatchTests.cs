@@ -20,6 +20,8 @@ namespace Dorridex.Tests
             await Phone.WaitFor(() => match.WorldProfiles != null && match.WorldProfiles.Any(u => u.Id == world));
             Assert.False(match.IsLocalShowing);
             Assert.DoesNotContain(match.WorldProfiles, u => u.Id == local || u.Id == me);
+            await Phone.WaitFor(() => Phone.Screen.Width > 0);
+            Assert.All(Phone.Descendants(Phone.Screen).OfType<Xamarin.Forms.ListView>(), l => Assert.Equal((int)(Phone.Screen.Width / 2.08194), l.RowHeight));
 
             var later = await Phone.CreateUserAsync("Dan", "Brussels", "Brussels", "Belgium");
             await Phone.Tap("RefreshWorldCommand");

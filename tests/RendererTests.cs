@@ -96,9 +96,12 @@ namespace Dorridex.Tests
             var crop = Phone.Descendants(page).OfType<ImageCropControl>().Single();
             await Phone.WaitFor(() => crop.CroppingBox.Width > 0 && RendererOf<ImageCropControlRenderer>(crop) != null);
             var renderer = RendererOf<View>(crop);
+            var cropView = Phone.Descendants(page).OfType<iOSCropView>().Single();
+            await Phone.OnMain(() => cropView.SetBinding(iOSCropView.CroppingBoxProperty, new Binding(nameof(ImageCropControl.CroppingBox), source: crop)));
 
             await Phone.OnMain(() => renderer.DispatchTouchEvent(Touch(0, MotionEventActions.Down, 200, 300)));
             Assert.Equal(new Rectangle(200 - 312.291 / 2, 225, 312.291, 150), crop.CroppingBox);
+            Assert.Equal(crop.CroppingBox, cropView.CroppingBox);
 
             await Phone.OnMain(() =>
             {

@@ -5,7 +5,11 @@ namespace Dorridex.Controls
 {
     public class ImageCropControl : Image
     {
-        public Rectangle CroppingBox { get; set; }
+        public Rectangle CroppingBox
+        {
+            get { return (Rectangle)GetValue(CroppingBoxProperty); }
+            set { SetValue(CroppingBoxProperty, value); }
+        }
         private bool _firsttime = true;
         private Rectangle originalCroppingBox;
 

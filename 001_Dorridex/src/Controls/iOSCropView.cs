@@ -10,6 +10,10 @@ namespace Dorridex.Controls
         public static readonly BindableProperty CroppingBoxProperty = BindableProperty.Create<iOSCropView, Rectangle>(
             c => c.CroppingBox, default(Rectangle), BindingMode.OneWay);
 
-        public Rectangle CroppingBox { get; set; }
+        public Rectangle CroppingBox
+        {
+            get { return (Rectangle)GetValue(CroppingBoxProperty); }
+            set { SetValue(CroppingBoxProperty, value); }
+        }
     }
 }

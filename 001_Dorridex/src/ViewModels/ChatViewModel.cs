@@ -126,6 +126,12 @@ namespace Dorridex.ViewModels
             // the list.
             var messagesResult = await ParseService.GetNewChatMessagesAsync(_user, true);
 
+            if (!messagesResult.IsSuccess)
+            {
+                await PopupService.ShowPopupAsync(Strings.ErrorTitle, Strings.ErrorLoadingMessages, Strings.OK);
+                return;
+            }
+
             foreach (var message in messagesResult.Result)
             {
                 if (!message.IsRead)

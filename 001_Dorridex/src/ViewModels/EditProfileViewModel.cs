@@ -229,10 +229,9 @@ namespace Dorridex.ViewModels
 
         public EditProfileViewModel():  base()
         {
-            // Blocks on the async load of the cropped image; the one stream is returned for every
-            // read of Image.
-            var stream = PlatformServices.ImageToStream("CroppedImage").Result;
-            Image = ImageSource.FromStream(() => stream);
+            // Each load of Image gets its own stream of the cropped image, as the loader disposes
+            // the one it reads.
+            Image = ImageSource.FromStream(() => PlatformServices.ImageToStream("CroppedImage").Result);
             // NewInstance gives each screen its own user object instead of a shared one.
             _user = DependencyService.Get<IUser>(DependencyFetchTarget.NewInstance);
 

@@ -1,5 +1,6 @@
 using System;
 
+using Dorridex.Resources;
 using Dorridex.Services;
 
 using Xamarin.Forms;
@@ -40,6 +41,12 @@ namespace Dorridex.Views
             using (var croppedStream = DataCacheService.Default.GetFromCache<System.IO.Stream>("UserImageStream"))
             {
                 result = await DependencyService.Get<IPlatformServices>().CropImageAsync("OriginalImage", TheImage.CroppingBox, TheImage.Width);
+            }
+
+            if (!result.IsSuccess)
+            {
+                await DisplayAlert(Strings.ErrorTitle, result.Error, Strings.OK);
+                return;
             }
 
             // Each branch caches the cropped stream under the key its next page reads, then pushes

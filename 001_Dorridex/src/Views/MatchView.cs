@@ -26,6 +26,10 @@ namespace Dorridex.Views
             // highlighted.
             LocaListView.ItemTapped += (sender, e) => ((ListView)sender).SelectedItem = null;
             WorldListView.ItemTapped += (sender, e) => ((ListView)sender).SelectedItem = null;
+
+            // Width is -1 when the page first appears, before layout, so the rows are sized again
+            // once the page has its width.
+            SizeChanged += (sender, e) => LocaListView.RowHeight = WorldListView.RowHeight = (int)(Width / 2.08194);
         }
 
         protected override void OnAppearing()

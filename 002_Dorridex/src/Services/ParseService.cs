@@ -197,7 +197,7 @@ namespace Dorridex.Services
                 switch (ex.Code)
                 {
                     case ParseException.ErrorCode.ConnectionFailed:
-                        return new ServiceResult<IUser>(null, RequestStatus.Fail, Resources.Strings.UserAlreadyExists);
+                        return new ServiceResult<IUser>(null, RequestStatus.Fail, "Network connection error");
                     case ParseException.ErrorCode.ObjectNotFound:
                     case ParseException.ErrorCode.EmailNotFound:
                         return new ServiceResult<IUser>(null, RequestStatus.Fail, "Invalid email or password.");
@@ -632,7 +632,6 @@ namespace Dorridex.Services
                 var result = await query.FindAsync();
                 // Rows missing sender or challenge are dropped, as in the sent list.
                 ChallengeReceivedList = result.Cast<IUserChallenge>().Where(c => c.FromUser != null && c.Challenge != null).ToList();
-                _isChallengeListReceiveNeedsRefresh = false;
 
                 foreach (var challenge in ChallengeReceivedList)
                 {
@@ -644,6 +643,9 @@ namespace Dorridex.Services
                     if (translation != null)
                         challenge.Challenge.ToLabel = translation.TermTranslation;
                 }
+
+                // Cleared only after the list and its translations are complete.
+                _isChallengeListReceiveNeedsRefresh = false;
             }
                
             return ServiceResult<List<IUserChallenge>>.CreateSuccess(ChallengeReceivedList);

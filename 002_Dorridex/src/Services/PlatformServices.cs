@@ -97,10 +97,10 @@ namespace Dorridex.Services
 				// Invariant culture keeps the decimal point in the query, e.g. "48.85,2.35" rather
 				// than "48,85,2,35" under a French locale.
 				string latlng = string.Format(CultureInfo.InvariantCulture, "{0},{1}", location.Latitude, location.Longitude);
-				var httpClient = new HttpClient();
+				using var httpClient = new HttpClient();
 				// The setting DORRIDEX_GEOCODER_URL points the lookup at another geocoder.
 				var geocoderUrl = System.Environment.GetEnvironmentVariable("DORRIDEX_GEOCODER_URL") ?? "https://maps.googleapis.com/maps/api/geocode/json";
-				var httpResponse = await httpClient.GetAsync(geocoderUrl + "?latlng=" + latlng + "&key=YOUR_GOOGLE_MAPS_API_KEY");
+				using var httpResponse = await httpClient.GetAsync(geocoderUrl + "?latlng=" + latlng + "&key=YOUR_GOOGLE_MAPS_API_KEY");
 				httpResponse.EnsureSuccessStatusCode();
 				var messageContent = await httpResponse.Content.ReadAsStringAsync();
 
@@ -412,7 +412,8 @@ namespace Dorridex.Services
 						SetRotationAngle(mediaFile.Path);
 						result = new MemoryStream();
 						// The copy outlives the disposed media file.
-						await mediaFile.GetStream().CopyToAsync(result);
+						using (var mediaStream = mediaFile.GetStream())
+							await mediaStream.CopyToAsync(result);
 						result.Seek(0, SeekOrigin.Begin);
 						_cameraTcs.SetResult(result);
 					} finally {
@@ -537,6 +538,8 @@ namespace Dorridex.Services
 					result.Dispose();
 					result = null;
 				}
+
+				throw;
 			} finally {
 				if (imagestream != null) {
 					imagestream.Dispose();
@@ -544,7 +547,7 @@ namespace Dorridex.Services
 				}
 			}
 
-			// Null when anything failed; ResizeImageAsync then reports success with a null stream.
+			// A failure is thrown on, so ResizeImageAsync reports it.
 			return result;
 		}
 	}

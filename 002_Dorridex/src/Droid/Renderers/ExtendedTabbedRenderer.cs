@@ -49,12 +49,12 @@ namespace Dorridex.Droid.Renderers
         {
             base.OnElementChanged(e);
 
-            Trace.WriteLine ("OnElementChanged : " + _oldSelectedPage + ", " + Element.Children.IndexOf (Element.CurrentPage) + ", " + _isFirstDesign);
+            Trace.WriteLine ("OnElementChanged : " + _oldSelectedPage + ", " + Element?.Children.IndexOf (Element.CurrentPage) + ", " + _isFirstDesign);
 
             if (e.OldElement != null)
             {
                 ViewTreeObserver.RemoveGlobalOnLayoutListener(this);
-                Element.CurrentPageChanged -= Element_CurrentPageChanged;
+                e.OldElement.CurrentPageChanged -= Element_CurrentPageChanged;
             }
 
             if (e.NewElement != null)

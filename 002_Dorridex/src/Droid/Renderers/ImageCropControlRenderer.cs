@@ -69,15 +69,20 @@ namespace Dorridex.Droid.Renderers
       
             }
 
-            // Handlers are added only on the first attach, so a later element change keeps the
-            // earlier subscriptions instead of adding duplicates.
+            if (e.OldElement != null)
+                e.OldElement.PropertyChanged -= Element_PropertyChanged;
+
+            // The renderer's handlers are added only on the first attach, so a later element
+            // change keeps the earlier subscriptions instead of adding duplicates; the element's
+            // handler follows the current element.
             if (e.OldElement == null)
             {
                 GenericMotion += OnGenericMotion;
                 Touch += OnTouch;
-
-                Element.PropertyChanged += Element_PropertyChanged;
             }
+
+            if (e.NewElement != null)
+                e.NewElement.PropertyChanged += Element_PropertyChanged;
         }
 
         private void Element_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
