@@ -5,11 +5,7 @@ namespace Dorridex.Controls
 {
     public class ImageCropControl : Image
     {
-        public Rectangle CroppingBox
-        {
-            get { return (Rectangle)GetValue(CroppingBoxProperty); }
-            set { SetValue(CroppingBoxProperty, value); }
-        }
+        public Rectangle CroppingBox { get; set; }
         private bool _firsttime = true;
         private Rectangle originalCroppingBox;
 
